@@ -18,8 +18,8 @@ namespace winconsolenetframework
             dll.LucamImageFormat imgFormat;
             dll.LucamSnapshot frameFormat = new dll.LucamSnapshot();
             dll.LucamConversion Conversionparams;
-            dll.LucamPixelFormat s = dll.LucamPixelFormat.GREYSCALE8;
-            ConsoleKeyInfo k = new ConsoleKeyInfo();
+            dll.LucamPixelFormat videoPixelFormat = dll.LucamPixelFormat.GREYSCALE8;
+            ConsoleKeyInfo key = new ConsoleKeyInfo();
 
             numCams = dll.LucamNumCameras();
             Console.Write("\nFound {0} cameras, Please select the one to connect to:", numCams);
@@ -67,7 +67,7 @@ namespace winconsolenetframework
                     dll.LucamTakeVideo(hCamera, 1, FrameBuffer);
                     Conversionparams.CorrectionMatrix = dll.LucamCorrectionMatrix.SENSOR_5_5MP_S_QUALITY_1_PROFILE;
                     Conversionparams.DemosaicMethod = dll.LucamDemosaicMethod.BILINEAR;
-                    s = videoFormat.PixelFormat;
+                    videoPixelFormat = videoFormat.PixelFormat;
 
                     if (gain != 0f)
                     {
@@ -91,7 +91,7 @@ namespace winconsolenetframework
                 }
 
                 dll.LucamDestroyDisplayWindow(hCamera);
-                videoFormat.PixelFormat = s;
+                videoFormat.PixelFormat = videoPixelFormat;
                 frameFormat.BufferLastFrame = false;
                 frameFormat.Exposure = 50f;
                 frameFormat.ExposureDelay = 0f;
@@ -148,9 +148,9 @@ namespace winconsolenetframework
                 {
                     if (Console.KeyAvailable)
                     {
-                        k = Console.ReadKey(true);
+                        key = Console.ReadKey(true);
                     }
-                } while (k.Key != ConsoleKey.Escape);
+                } while (key.Key != ConsoleKey.Escape);
             }
 
             catch (Exception e)
@@ -182,9 +182,9 @@ namespace winconsolenetframework
                 {
                     if (Console.KeyAvailable)
                     {
-                        k = Console.ReadKey(true);
+                        key = Console.ReadKey(true);
                     }
-                } while (k.Key != ConsoleKey.Escape);
+                } while (key.Key != ConsoleKey.Escape);
             }
         }
     }
