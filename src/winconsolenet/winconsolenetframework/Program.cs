@@ -8,7 +8,7 @@ namespace winconsolenetframework
         static void Main(string[] args)
         {
             IntPtr hCamera = new IntPtr();
-            int tbLast = 0, numCams, cameraId;
+            int lastError = 0, numCams, cameraId;
             int FrameBufferSize, selection;
             int RgbBufferSize;
             float gain;
@@ -155,26 +155,26 @@ namespace winconsolenetframework
 
             catch (Exception e)
             {
-                tbLast = (int)api.LastError();
-                if (tbLast == (int)dll.LucamReturnCodes.LUCAMERR_SUCCESS)
+                lastError = (int)api.LastError();
+                if (lastError == (int)dll.LucamReturnCodes.LUCAMERR_SUCCESS)
                 {
                     Console.WriteLine("{0} Exception Caught.\n\n", e.Message);
                 }
-                switch (tbLast)
+                switch (lastError)
                 {
                     case (int)dll.LucamReturnCodes.LUCAMERR_LUCAMOPEN:
-                        Console.WriteLine("Error[{0}]: Failed to open camera handle. Exiting Application.", tbLast);
+                        Console.WriteLine("Error[{0}]: Failed to open camera handle. Exiting Application.", lastError);
                         break;
 
                     case (int)dll.LucamReturnCodes.LUCAMERR_NOTAVAILABLE:
-                        Console.WriteLine("Error[{0}]: Could not find the camera index # supplied", tbLast);
+                        Console.WriteLine("Error[{0}]: Could not find the camera index # supplied", lastError);
                         break;
 
                     case (int)dll.LucamReturnCodes.LUCAMERR_SUCCESS:
                         break;
 
                     default:
-                        Console.WriteLine(" Got and API error: [" + tbLast + "] and the error string is \n<<" + api.LastErrorString() + ">>");
+                        Console.WriteLine(" Got and API error: [" + lastError + "] and the error string is \n<<" + api.LastErrorString() + ">>");
                         break;
                 }
                 Console.WriteLine("\n\n Application Error. Type <ESC> to quit");
